@@ -20,6 +20,7 @@ using Convert = System.Convert;
 using Font = System.Drawing.Font;
 using Image = System.Drawing.Image;
 using Point = System.Drawing.Point;
+using XFontStyle = PdfSharp.Drawing.XFontStyleEx;
 
 namespace ClearPdf.Windows
 {

@@ -12,6 +12,7 @@ namespace ClearPdf.Windows
         [STAThread]
         static void Main(string[] args)
         {
+            PdfSharp.Fonts.GlobalFontSettings.FallbackFontResolver = new PdfSharp.Snippets.Font.FailsafeFontResolver();
             // Each self-test switch must be the first argument and is matched without regard to
             // case. The test's return value becomes the process exit code, and the method returns
             // before any UI handlers are attached or the main form is created.
@@ -494,7 +495,7 @@ namespace ClearPdf.Windows
                         // The page is filled white before the label is drawn at (72,120) on a 612
                         // by 792 point page. The label is real text so that search can find it.
                         graphics.DrawRectangle(PdfSharp.Drawing.XBrushes.White, 0, 0, page.Width.Point, page.Height.Point);
-                        PdfSharp.Drawing.XFont font = new PdfSharp.Drawing.XFont("Segoe UI", 18, PdfSharp.Drawing.XFontStyle.Regular);
+                        PdfSharp.Drawing.XFont font = new PdfSharp.Drawing.XFont("Segoe UI", 18, PdfSharp.Drawing.XFontStyleEx.Regular);
                         graphics.DrawString(label, font, PdfSharp.Drawing.XBrushes.Black, new PdfSharp.Drawing.XPoint(72, 120));
                     }
                 }
