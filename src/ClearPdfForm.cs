@@ -3188,7 +3188,7 @@ namespace ClearPdf.Windows
                 DialogResult result = MessageBox.Show(this, uri.AbsoluteUri, "Open external link?", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
                 if (result == DialogResult.Yes)
                 {
-                    Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
+                    Process.Start(ShellOpenStartInfo(uri.AbsoluteUri));
                 }
             }
         }
@@ -3747,7 +3747,20 @@ namespace ClearPdf.Windows
         private void OpenLogsFolder()
         {
             Directory.CreateDirectory(ClearPdfDiagnostics.LogDir);
-            Process.Start(new ProcessStartInfo(ClearPdfDiagnostics.LogDir) { UseShellExecute = true });
+            Process.Start(ShellOpenStartInfo(ClearPdfDiagnostics.LogDir));
+        }
+
+        /// <summary>
+        /// Mono's shell execute cannot open a folder or a URL on Linux, so there the target is handed
+        /// to the desktop's opener, xdg-open, instead.
+        /// </summary>
+        private static ProcessStartInfo ShellOpenStartInfo(string target)
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                return new ProcessStartInfo("xdg-open", "\"" + target + "\"") { UseShellExecute = false };
+            }
+            return new ProcessStartInfo(target) { UseShellExecute = true };
         }
 
         private void ShowAbout()
