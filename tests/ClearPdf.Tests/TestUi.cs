@@ -60,6 +60,8 @@ namespace ClearPdf.Windows.Tests
                 }
                 finally
                 {
+                    Answering.ForEach(t => t.Dispose());
+                    Answering.Clear();
                     if (form != null && !form.IsDisposed)
                         form.Dispose();
                     done.Set();
@@ -116,19 +118,25 @@ namespace ClearPdf.Windows.Tests
             return form.openButton.Parent.Controls.OfType<Label>().First(l => l.Text.Contains(" / ")).Text;
         }
 
-        /// <summary>The next modal window that opens is handed to the answer once it shows.</summary>
-        internal static void Answer(Form main, Action<Form> answer)
+        static readonly System.Collections.Generic.List<Timer> Answering = new System.Collections.Generic.List<Timer>();
+
+        /// <summary>The next modal windows that open are handed to the answers, one each, in order.</summary>
+        internal static void Answer(Form main, params Action<Form>[] answers)
         {
+            int next = 0;
+            Form answered = null;
             Timer timer = new Timer { Interval = 100 };
             timer.Tick += delegate
             {
-                Form modal = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != main && f.Visible);
+                Form modal = Application.OpenForms.Cast<Form>().LastOrDefault(f => f != main && f != answered && f.Visible);
                 if (modal == null)
                     return;
-                timer.Stop();
-                timer.Dispose();
-                answer(modal);
+                answered = modal;
+                if (++next == answers.Length)
+                    timer.Stop();
+                answers[next - 1](modal);
             };
+            Answering.Add(timer);
             timer.Start();
         }
 
@@ -188,6 +196,11 @@ namespace ClearPdf.Windows.Tests
     /// <summary>PDFs of the test's own, written with PDFsharp in a temporary folder.</summary>
     static class TestPdfs
     {
+        static TestPdfs()
+        {
+            PdfSharp.Fonts.GlobalFontSettings.FallbackFontResolver = new PdfSharp.Snippets.Font.FailsafeFontResolver();
+        }
+
         internal static string Folder()
         {
             string folder = Path.Combine(Path.GetTempPath(), "clearpdf-tests", Guid.NewGuid().ToString("N"));
