@@ -20,7 +20,7 @@ namespace ClearPdf.Windows.Tests
             List<int> pages;
             Assert.True(ClearPdfForm.TryParsePageRange(" 1-3, 5,2 ", 10, out pages));
             Assert.Equal(new[] { 0, 1, 2, 4 }, pages);
-            foreach (string bad in new[] { " ", "0", "11", "3-1", "2-11", "1,,2", "-3", "2-x", "five" })
+            foreach (string bad in new[] { " ", "0", "11", "1,3-1", "2-11", "1,,2", "-3", "2-x", "five" })
                 Assert.False(ClearPdfForm.TryParsePageRange(bad, 10, out pages), bad);
             Assert.False(ClearPdfForm.TryParsePageRange("1", 0, out pages));
         }
