@@ -321,6 +321,7 @@ namespace ClearPdf.Windows
             dropTargetPanel.Resize += delegate { LayoutWelcomeText(); };
             welcomePanel.Controls.Add(dropTargetPanel);
             contentPanel.Controls.Add(welcomePanel);
+            welcomePanel.BringToFront();
 
             ApplyAccessibilityNames();
             SetDocumentControls(false);

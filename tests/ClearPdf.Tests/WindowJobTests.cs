@@ -16,12 +16,26 @@ namespace ClearPdf.Windows.Tests
     {
         static readonly string[] Three = { "CLEARPDF_PAGE_ONE", "CLEARPDF_PAGE_TWO", "CLEARPDF_PAGE_THREE" };
 
-        [Fact]
-        public void StartsOnTheLaunchPdfAndExits()
+        /// <summary>The control a user sees in the middle of the content area.</summary>
+        static Control Shown(ClearPdfForm form)
         {
+            Control content = form.pdfViewer.Parent;
+            return content.GetChildAtPoint(new Point(content.Width / 2, content.Height / 2));
+        }
+
+        static Button ChoosePdfButton(ClearPdfForm form)
+        {
+            return Shown(form).Controls.Cast<Control>().SelectMany(c => c.Controls.OfType<Button>()).Single(b => b.Text == "Choose PDF");
+        }
+
+        [Fact]
+        public void StartsOnTheWelcomeZoneOrTheLaunchPdfAndExits()
+        {
+            TestUi.Run(form => Assert.True(ChoosePdfButton(form).Visible));
             string path = TestPdfs.Labeled(Three);
             TestUi.Run(delegate(ClearPdfForm form)
             {
+                Assert.Same(form.pdfViewer, Shown(form));
                 Assert.Equal("1 / 3", TestUi.PageLabel(form));
                 Assert.Equal("Clear PDF - labeled.pdf", form.Text);
                 TestUi.Menu(form, "File", "Exit");
@@ -40,7 +54,7 @@ namespace ClearPdf.Windows.Tests
             {
                 Assert.Equal("- / -", TestUi.PageLabel(form));
                 TestUi.Answer(form, TestUi.Choose(first));
-                TestUi.Click(form.openButton);
+                TestUi.Click(ChoosePdfButton(form));
                 Assert.Equal("1 / 3", TestUi.PageLabel(form));
 
                 TestUi.Answer(form, TestUi.Choose(notes));
