@@ -1538,6 +1538,8 @@ namespace ClearPdf.Windows
                 Padding = new Padding(4),
                 Text = prefix,
                 UseMnemonic = false,
+                // Mono draws no text in an autosized bordered label unless it uses GDI+ text.
+                UseCompatibleTextRendering = true,
             };
             return text;
         }

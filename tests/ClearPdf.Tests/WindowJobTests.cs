@@ -275,10 +275,26 @@ namespace ClearPdf.Windows.Tests
 
                 Assert.Equal(new[] { PendingEditMode.Text, PendingEditMode.Signature, PendingEditMode.Image, PendingEditMode.TextField, PendingEditMode.CheckBox, PendingEditMode.Image }, form.editableItems.Select(i => i.Mode).ToArray());
                 Assert.Equal("Signed by Ada", form.editableItems[1].Control.Text);
+                Assert.True(InkInside(form.editableItems[0].Control) > 20 && InkInside(form.editableItems[1].Control) > 20);
                 Assert.All(form.editableItems, i => Assert.Same(form.pdfViewer.Renderer, i.Control.Parent));
                 Assert.Equal(new Point(300, 200), form.editableItems[5].Control.Location);
                 Assert.Equal("Image added. Drag it into position, then Save As.", TestUi.Status(form));
             }, TestPdfs.Labeled(Three));
+        }
+
+        /// <summary>The dark pixels a control paints inside its border: its text, for a label.</summary>
+        static int InkInside(Control control)
+        {
+            using (Bitmap bitmap = new Bitmap(control.Width, control.Height))
+            {
+                control.DrawToBitmap(bitmap, new Rectangle(Point.Empty, control.Size));
+                int ink = 0;
+                for (int x = 3; x < bitmap.Width - 3; x++)
+                    for (int y = 3; y < bitmap.Height - 3; y++)
+                        if (bitmap.GetPixel(x, y).GetBrightness() < 0.5f)
+                            ink++;
+                return ink;
+            }
         }
 
         [Fact]
