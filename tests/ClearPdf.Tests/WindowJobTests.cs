@@ -89,6 +89,9 @@ namespace ClearPdf.Windows.Tests
             {
                 TestUi.Answer(form, TestUi.Type("Saved stamp words"));
                 TestUi.Key(form, Keys.Control | Keys.T);
+                Rectangle placed = form.editableItems[0].Control.Bounds;
+                Rectangle page = form.pdfViewer.Renderer.GetOuterBounds(0);
+                PointF spot = new PointF((placed.X + placed.Width / 2 - page.X) * 612f / page.Width, (placed.Y + placed.Height / 2 - page.Y) * 792f / page.Height);
                 TestUi.Answer(form, TestUi.Choose(output));
                 TestUi.Click(form.saveButton);
                 Assert.Equal("Saved saved.pdf", TestUi.Status(form));
@@ -96,6 +99,12 @@ namespace ClearPdf.Windows.Tests
                 Assert.Empty(form.editableItems);
                 Assert.Equal(new[] { 0 }, TestPdfs.PagesWith(output, "Saved stamp words"));
                 Assert.Equal(new[] { 0, 1, 2 }, TestPdfs.PagesWith(output, "CLEARPDF_PAGE"));
+
+                // The stamp starts where the object's centre sat over the page, with its baseline there.
+                PdfMatch match = form.pdfViewer.Document.Search("Saved stamp words", false, false).Items[0];
+                RectangleF stamped = form.pdfViewer.Document.GetTextBounds(match.TextSpan)[0].Bounds;
+                Assert.InRange(stamped.Left - spot.X, -2f, 2f);
+                Assert.InRange(stamped.Bottom - spot.Y, -1f, 5f);
             }, TestPdfs.Labeled(Three));
         }
 
