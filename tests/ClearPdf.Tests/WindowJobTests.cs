@@ -210,6 +210,8 @@ namespace ClearPdf.Windows.Tests
                 TestUi.Click(form.searchButton);
                 Assert.Equal("Match 1 of 3", TestUi.Status(form));
                 Assert.Equal(3, form.pdfViewer.Renderer.Markers.Count);
+                RectangleF marked = form.pdfViewer.Renderer.Markers[0].Bounds;
+                Assert.True(Math.Abs(marked.Left - 72) < 2 && Math.Abs(marked.Bottom - 120) < 6, "marker at " + marked);
                 TestUi.Click(form.searchNextButton);
                 Assert.Equal("Match 2 of 3", TestUi.Status(form));
                 Assert.Equal("2 / 3", TestUi.PageLabel(form));
