@@ -140,6 +140,12 @@ namespace ClearPdf.Windows.Tests
             timer.Start();
         }
 
+        /// <summary>The texts a message box holds: its message and caption.</summary>
+        internal static string Texts(Form box)
+        {
+            return string.Join("\n", box.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Select(f => f.GetValue(box)).OfType<string>());
+        }
+
         internal static Action<Form> Reply(DialogResult result)
         {
             return form => form.DialogResult = result;

@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using PdfiumViewer;
 using Xunit;
@@ -50,6 +49,8 @@ namespace ClearPdf.Windows.Tests
             string second = TestPdfs.Labeled("DROPPED_ONE", "DROPPED_TWO");
             string notes = Path.Combine(TestPdfs.Folder(), "notes.txt");
             File.WriteAllText(notes, "not a PDF");
+            string broken = Path.Combine(TestPdfs.Folder(), "broken.pdf");
+            File.WriteAllText(broken, "not a PDF either");
             TestUi.Run(delegate(ClearPdfForm form)
             {
                 Assert.Equal("- / -", TestUi.PageLabel(form));
@@ -64,6 +65,17 @@ namespace ClearPdf.Windows.Tests
                 DataObject data = new DataObject(DataFormats.FileDrop, new[] { second });
                 TestUi.Protected(form.pdfViewer.Renderer, "OnDragDrop", new DragEventArgs(data, 0, 10, 10, DragDropEffects.Copy, DragDropEffects.Copy));
                 Assert.Equal("1 / 2", TestUi.PageLabel(form));
+
+                string message = "";
+                TestUi.Answer(form, TestUi.Choose(broken), delegate(Form box)
+                {
+                    message = TestUi.Texts(box);
+                    box.DialogResult = DialogResult.OK;
+                });
+                TestUi.Menu(form, "File", "Open PDF...");
+                Assert.Equal("Open failed.", TestUi.Status(form));
+                Assert.Contains("This PDF could not be opened.", message);
+                Assert.Contains("not a PDF or is damaged", message);
             });
         }
 
@@ -458,7 +470,7 @@ namespace ClearPdf.Windows.Tests
                 string shown = "";
                 TestUi.Answer(form, delegate(Form box)
                 {
-                    shown = string.Join("\n", box.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Select(f => f.GetValue(box)).OfType<string>());
+                    shown = TestUi.Texts(box);
                     box.DialogResult = DialogResult.OK;
                 });
                 TestUi.Menu(form, "Advanced", "Apryse License Status");
