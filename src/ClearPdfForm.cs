@@ -332,6 +332,8 @@ namespace ClearPdf.Windows
             };
             Load += delegate
             {
+                // Mono sizes the docked command bar only now, and sends it no Resize after that.
+                LayoutCommandBar();
                 // The launch file opens after Load so that the window size, and with it the fit
                 // mode, is known.
                 if (!string.IsNullOrEmpty(pendingOpenPath))

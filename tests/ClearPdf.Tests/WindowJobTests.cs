@@ -30,7 +30,12 @@ namespace ClearPdf.Windows.Tests
         [Fact]
         public void StartsOnTheWelcomeZoneOrTheLaunchPdfAndExits()
         {
-            TestUi.Run(form => Assert.True(ChoosePdfButton(form).Visible));
+            TestUi.Run(delegate(ClearPdfForm form)
+            {
+                Assert.True(ChoosePdfButton(form).Visible);
+                Label brand = form.openButton.Parent.Controls.OfType<Label>().Single(l => l.Text == "Clear PDF");
+                Assert.True(brand.Visible && brand.Right <= form.openButton.Left);
+            });
             string path = TestPdfs.Labeled(Three);
             TestUi.Run(delegate(ClearPdfForm form)
             {
