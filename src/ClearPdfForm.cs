@@ -1481,7 +1481,7 @@ namespace ClearPdf.Windows
                 };
                 Label label = new Label
                 {
-                    AutoSize = false,
+                    AutoSize = true,
                     Dock = DockStyle.Top,
                     Height = 14,
                     Text = item.Text,
@@ -1513,7 +1513,7 @@ namespace ClearPdf.Windows
                 };
                 Label label = new Label
                 {
-                    AutoSize = false,
+                    AutoSize = true,
                     Location = new Point(26, 3),
                     Size = new Size(148, 18),
                     Text = item.Text,

@@ -304,6 +304,7 @@ namespace ClearPdf.Windows.Tests
                 Assert.Equal(new[] { PendingEditMode.Text, PendingEditMode.Signature, PendingEditMode.Image, PendingEditMode.TextField, PendingEditMode.CheckBox, PendingEditMode.Image }, form.editableItems.Select(i => i.Mode).ToArray());
                 Assert.Equal("Signed by Ada", form.editableItems[1].Control.Text);
                 Assert.True(InkInside(form.editableItems[0].Control) > 20 && InkInside(form.editableItems[1].Control) > 20);
+                Assert.True(InkInside(form.editableItems[4].Control.Controls[1]) > 20);
                 Assert.All(form.editableItems, i => Assert.Same(form.pdfViewer.Renderer, i.Control.Parent));
                 Assert.Equal(new Point(300, 200), form.editableItems[5].Control.Location);
                 Assert.Equal("Image added. Drag it into position, then Save As.", TestUi.Status(form));
