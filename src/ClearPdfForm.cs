@@ -415,7 +415,7 @@ namespace ClearPdf.Windows
             editMenu.DropDownItems.Add(new ToolStripSeparator());
             editMenu.DropDownItems.Add(new ToolStripMenuItem("&Delete Selected Created Object", null, delegate { DeleteSelectedEditableItem(); })
             {
-                ShortcutKeys = Keys.Delete,
+                ShortcutKeyDisplayString = "Del",
             });
             editMenu.DropDownItems.Add(new ToolStripMenuItem("&Grow Selected Created Object", null, delegate { ScaleSelectedEditableItem(1.12); }));
             editMenu.DropDownItems.Add(new ToolStripMenuItem("S&hrink Selected Created Object", null, delegate { ScaleSelectedEditableItem(0.88); }));
@@ -1574,6 +1574,9 @@ namespace ClearPdf.Windows
                 return;
             }
             selectedEditableItem = draggingEditControl.Tag as EditablePdfItem;
+            // A press on an item takes the keys from a text box, as a press on the page does, so
+            // Delete then deletes the item.
+            pdfViewer.Renderer.Focus();
             // The grab offset is stored relative to the item's own top-left corner. Without it,
             // the control would jump so that its corner sat under the cursor.
             draggingEditOrigin = draggingEditControl.PointToClient(source.PointToScreen(eventArgs.Location));
@@ -3639,7 +3642,7 @@ namespace ClearPdf.Windows
                 statusLabel.Text = "Edit cancelled.";
                 eventArgs.Handled = true;
             }
-            else if (eventArgs.KeyCode == Keys.Delete)
+            else if (eventArgs.KeyCode == Keys.Delete && !(ActiveControl is TextBox))
             {
                 DeleteSelectedEditableItem();
                 eventArgs.Handled = true;

@@ -103,6 +103,15 @@ namespace ClearPdf.Windows.Tests
             Pump(100);
         }
 
+        /// <summary>Sends a key down as the message loop does: the form's command keys first, then the control.</summary>
+        internal static void KeyMessage(Control control, Keys key)
+        {
+            Message message = Message.Create(control.Handle, 0x100, (IntPtr)key, IntPtr.Zero);
+            if (!control.PreProcessMessage(ref message))
+                typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { message });
+            Pump(100);
+        }
+
         internal static void Protected(Control control, string method, EventArgs args)
         {
             typeof(Control).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { args });

@@ -363,7 +363,18 @@ namespace ClearPdf.Windows.Tests
                 Assert.Equal("Selected item style changed.", TestUi.Status(form));
                 Assert.Equal(item.FontFamily, item.Control.Font.Name);
 
-                TestUi.Key(form, Keys.Delete);
+                // Delete typed in the Find box deletes a character there, not the selected object.
+                form.searchBox.Text = "abcd";
+                form.searchBox.Focus();
+                form.searchBox.Select(0, 0);
+                TestUi.KeyMessage(form.searchBox, Keys.Delete);
+                Assert.Equal("bcd", form.searchBox.Text);
+                Assert.Single(form.editableItems);
+
+                // A press on the object takes the keys back, and Delete deletes it.
+                TestUi.Protected(item.Control, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0));
+                TestUi.Protected(item.Control, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0));
+                TestUi.KeyMessage(form.ActiveControl, Keys.Delete);
                 Assert.Empty(form.editableItems);
                 Assert.True(item.Control.IsDisposed);
                 TestUi.Menu(form, "Edit", "Delete Selected Created Object");
