@@ -659,6 +659,11 @@ namespace ClearPdf.Windows
                         // and differently cased forms of one path.
                         if (!string.Equals(Path.GetFullPath(sourcePath), Path.GetFullPath(outputPath), StringComparison.OrdinalIgnoreCase))
                         {
+                            if (string.Equals(Path.GetFullPath(currentPath), Path.GetFullPath(outputPath), StringComparison.OrdinalIgnoreCase))
+                            {
+                                // The viewer holds the open file, so it lets go before the file is written over.
+                                CloseLoadedDocument();
+                            }
                             File.Copy(sourcePath, outputPath, true);
                         }
                     }
