@@ -100,7 +100,7 @@ namespace ClearPdf.Windows
             // The optional second argument is the output path, with a default under the app-data
             // folder. The optional third argument is the text to stamp.
             string outputPath = args.Length > 1
-                ? args[1]
+                ? Path.GetFullPath(args[1])
                 : Path.Combine(ClearPdfDiagnostics.AppDataDir, "self-test-new-text.pdf");
             string text = args.Length > 2 ? args[2] : "Clear PDF self test text";
 
@@ -150,7 +150,7 @@ namespace ClearPdf.Windows
         internal static int RunEditOverlay(string[] args)
         {
             string outputPath = args.Length > 1
-                ? args[1]
+                ? Path.GetFullPath(args[1])
                 : Path.Combine(ClearPdfDiagnostics.AppDataDir, "self-test-edit-overlay.pdf");
             string text = args.Length > 2 ? args[2] : "Clear PDF edit overlay test text";
             ClearPdfForm form = null;
