@@ -165,7 +165,7 @@ namespace ClearPdf.Windows
             };
             pageJumpBox.KeyDown += delegate(object sender, KeyEventArgs eventArgs)
             {
-                if (eventArgs.KeyCode == Keys.Return)
+                if (eventArgs.KeyCode == Keys.Enter)
                 {
                     eventArgs.SuppressKeyPress = true;
                     GoToTypedPage();
@@ -201,7 +201,7 @@ namespace ClearPdf.Windows
             };
             searchBox.KeyDown += delegate(object sender, KeyEventArgs eventArgs)
             {
-                if (eventArgs.KeyCode == Keys.Return)
+                if (eventArgs.KeyCode == Keys.Enter)
                 {
                     eventArgs.SuppressKeyPress = true;
                     Search("first");
@@ -3652,12 +3652,12 @@ namespace ClearPdf.Windows
                 DeleteSelectedEditableItem();
                 eventArgs.Handled = true;
             }
-            else if (eventArgs.KeyCode == Keys.Next)
+            else if (eventArgs.KeyCode == Keys.PageDown)
             {
                 GoToPage(CurrentPage + 1);
                 eventArgs.Handled = true;
             }
-            else if (eventArgs.KeyCode == Keys.Prior)
+            else if (eventArgs.KeyCode == Keys.PageUp)
             {
                 GoToPage(CurrentPage - 1);
                 eventArgs.Handled = true;

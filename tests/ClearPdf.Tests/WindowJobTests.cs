@@ -156,11 +156,11 @@ namespace ClearPdf.Windows.Tests
                 TestUi.Click(form.pageJumpButton);
                 Assert.Equal("3 / 3", TestUi.PageLabel(form));
                 form.pageJumpBox.Text = "9";
-                TestUi.Key(form.pageJumpBox, Keys.Return);
+                TestUi.Key(form.pageJumpBox, Keys.Enter);
                 Assert.Equal("Enter a page from 1 to 3.", TestUi.Status(form));
 
                 form.pageJumpBox.Text = "1";
-                TestUi.Key(form.pageJumpBox, Keys.Return);
+                TestUi.Key(form.pageJumpBox, Keys.Enter);
                 for (int turn = 0; turn < 40 && TestUi.PageLabel(form) == "1 / 3"; turn++)
                     TestUi.Protected(form.pdfViewer.Renderer, "OnMouseWheel", new MouseEventArgs(MouseButtons.None, 0, 100, 100, -120));
                 Assert.Equal("2 / 3", TestUi.PageLabel(form));
@@ -232,7 +232,7 @@ namespace ClearPdf.Windows.Tests
                 TestUi.Click(form.searchNextButton);
                 Assert.Equal("Match 2 of 3", TestUi.Status(form));
                 Assert.Equal("2 / 3", TestUi.PageLabel(form));
-                TestUi.Key(form.searchBox, Keys.Return);
+                TestUi.Key(form.searchBox, Keys.Enter);
                 Assert.Equal("Match 3 of 3", TestUi.Status(form));
 
                 form.searchBox.Text = "NOWHERE_IN_IT";
