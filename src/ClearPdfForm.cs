@@ -20,7 +20,6 @@ using Convert = System.Convert;
 using Font = System.Drawing.Font;
 using Image = System.Drawing.Image;
 using Point = System.Drawing.Point;
-using XFontStyle = PdfSharp.Drawing.XFontStyleEx;
 
 namespace ClearPdf.Windows
 {
@@ -2092,8 +2091,8 @@ namespace ClearPdf.Windows
                         string signatureText = "Signed by " + text;
                         // The visible date uses the local clock and contains no time zone.
                         string stamp = DateTime.Now.ToString("yyyy-MM-dd HH:mm");
-                        XFont script = new XFont("Segoe Script", 17, XFontStyle.Bold);
-                        XFont smallFont = new XFont("Segoe UI", 8, XFontStyle.Regular);
+                        XFont script = new XFont("Segoe Script", 17, XFontStyleEx.Bold);
+                        XFont smallFont = new XFont("Segoe UI", 8, XFontStyleEx.Regular);
                         XPen pen = new XPen(XColor.FromArgb(59, 113, 159), 1);
                         XSolidBrush ink = new XSolidBrush(XColor.FromArgb(color.R, color.G, color.B));
                         XSolidBrush gray = new XSolidBrush(XColor.FromArgb(78, 87, 95));
@@ -2141,7 +2140,7 @@ namespace ClearPdf.Windows
                     }
                     else if (mode == PendingEditMode.TextField)
                     {
-                        XFont font = new XFont("Segoe UI", 9, XFontStyle.Regular);
+                        XFont font = new XFont("Segoe UI", 9, XFontStyleEx.Regular);
                         XPen pen = new XPen(XColor.FromArgb(59, 113, 159), 1);
                         XSolidBrush ink = new XSolidBrush(XColor.FromArgb(78, 87, 95));
                         double width = Math.Min(220, pageWidth - markerX - 24);
@@ -2155,7 +2154,7 @@ namespace ClearPdf.Windows
                     {
                         // The check box always uses dark ink. Only its font follows the chosen
                         // style, and the color parameter is not applied to it.
-                        XFont font = new XFont(fontFamily, fontSize, XFontStyle.Regular);
+                        XFont font = new XFont(fontFamily, fontSize, XFontStyleEx.Regular);
                         XPen pen = new XPen(XColor.FromArgb(59, 113, 159), 1.2);
                         XSolidBrush ink = new XSolidBrush(XColor.FromArgb(24, 31, 36));
                         graphics.DrawRectangle(pen, markerX, markerY, 16, 16);
@@ -2163,7 +2162,7 @@ namespace ClearPdf.Windows
                     }
                     else
                     {
-                        XFont font = new XFont(fontFamily, fontSize, XFontStyle.Regular);
+                        XFont font = new XFont(fontFamily, fontSize, XFontStyleEx.Regular);
                         XSolidBrush ink = new XSolidBrush(XColor.FromArgb(color.R, color.G, color.B));
                         // For plain text the point is the text baseline, so the glyphs rise above
                         // the clicked y.
