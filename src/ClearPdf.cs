@@ -10,19 +10,6 @@ using System.Windows.Forms;
 using Drawing = System.Drawing;
 using Forms = System.Windows.Forms;
 using PdfiumViewer;
-// PdfSharp v7 exports types under System.Drawing.Drawing2D from PdfSharp.Drawing.dll.
-// Alias the overlapping names so the WinForms classes keep their BCL meaning.
-using Color = System.Drawing.Color;
-using Brush = System.Drawing.Brush;
-using Brushes = System.Drawing.Brushes;
-using Pen = System.Drawing.Pen;
-using Pens = System.Drawing.Pens;
-using Font = System.Drawing.Font;
-using Image = System.Drawing.Image;
-using Bitmap = System.Drawing.Bitmap;
-using PointF = System.Drawing.PointF;
-using Point = System.Drawing.Point;
-using Size = System.Drawing.Size;
 
 namespace ClearPdf.Windows
 {
