@@ -1532,8 +1532,8 @@ namespace ClearPdf.Windows
             }
             // Signatures always render in Segoe Script bold with a "Signed by" prefix, matching
             // what StampPdf draws. The chosen font family applies only to other items.
-            string prefix = item.Mode == PendingEditMode.Signature ? "Signed by " + item.Text : item.Text;
-            Label text = new Label
+            string labelText = item.Mode == PendingEditMode.Signature ? "Signed by " + item.Text : item.Text;
+            return new Label
             {
                 AutoSize = true,
                 BackColor = Color.FromArgb(255, 255, 248),
@@ -1542,12 +1542,11 @@ namespace ClearPdf.Windows
                 Font = new Font(item.Mode == PendingEditMode.Signature ? "Segoe Script" : item.FontFamily, (float)item.FontSize, item.Mode == PendingEditMode.Signature ? FontStyle.Bold : FontStyle.Regular),
                 ForeColor = item.Color,
                 Padding = new Padding(4),
-                Text = prefix,
+                Text = labelText,
                 UseMnemonic = false,
                 // Mono draws no text in an autosized bordered label unless it uses GDI+ text.
                 UseCompatibleTextRendering = true,
             };
-            return text;
         }
 
         /// <summary>
