@@ -2080,11 +2080,11 @@ namespace ClearPdf.Windows
                 {
                     double pageWidth = page.Width.Point;
                     double pageHeight = page.Height.Point;
-                    double markerOffset = placementOffset * 18;
-                    double signatureOffset = placementOffset * 32;
+                    double markerOffsetX = placementOffset * 18;
+                    double markerOffsetY = placementOffset * 32;
                     // An explicit position is clamped to stay 24 points inside the page edges.
-                    double markerX = x < 0 ? 72 + markerOffset : Math.Max(24, Math.Min(x, pageWidth - 24));
-                    double markerY = y < 0 ? 96 + signatureOffset : Math.Max(24, Math.Min(y, pageHeight - 24));
+                    double markerX = x < 0 ? 72 + markerOffsetX : Math.Max(24, Math.Min(x, pageWidth - 24));
+                    double markerY = y < 0 ? 96 + markerOffsetY : Math.Max(24, Math.Min(y, pageHeight - 24));
                     if (mode == PendingEditMode.Signature)
                     {
                         string signatureText = "Signed by " + text;
