@@ -1899,8 +1899,8 @@ namespace ClearPdf.Windows
             }
 
             SizeF pagePoints = currentDocument.PageSizes[pageIndex];
-            pdfX = (float)((rendererPoint.X - pageBounds.Left) * pagePoints.Width / pageBounds.Width);
-            pdfY = (float)((rendererPoint.Y - pageBounds.Top) * pagePoints.Height / pageBounds.Height);
+            pdfX = (rendererPoint.X - pageBounds.Left) * pagePoints.Width / pageBounds.Width;
+            pdfY = (rendererPoint.Y - pageBounds.Top) * pagePoints.Height / pageBounds.Height;
             return true;
         }
 
@@ -1946,9 +1946,8 @@ namespace ClearPdf.Windows
             }
             if (item.Control is Label)
             {
-                Label label = (Label)item.Control;
-                label.Font = new Font(item.Mode == PendingEditMode.Signature ? "Segoe Script" : item.FontFamily, (float)item.FontSize, item.Mode == PendingEditMode.Signature ? FontStyle.Bold : FontStyle.Regular);
-                label.ForeColor = item.Color;
+                item.Control.Font = new Font(item.Mode == PendingEditMode.Signature ? "Segoe Script" : item.FontFamily, (float)item.FontSize, item.Mode == PendingEditMode.Signature ? FontStyle.Bold : FontStyle.Regular);
+                item.Control.ForeColor = item.Color;
                 return;
             }
             foreach (Control child in item.Control.Controls)
